@@ -34,14 +34,14 @@ class Unidad {
         psi.UseShellExecute = false; psi.CreateNoWindow = true;
         try { rclone = Process.Start(psi); }
         catch (Exception e) { Util.Log("rclone mount: " + e.Message); Error = "No se pudo arrancar el componente de la unidad."; return false; }
-        // el control remoto responde a vfs/stats solo cuando la unidad ya está montada
+        // la unidad está lista cuando el control remoto tiene la unidad (vfs/stats) y su raíz existe
         for (int i = 0; i < 120; i++) {
             if (rclone.HasExited) {
                 Util.Log("rclone termino con codigo " + rclone.ExitCode);
-                Error = "No se pudo abrir la unidad: el servidor de archivos no aceptó la conexión.";
+                Error = "No se pudo abrir la unidad (el componente de disco terminó con código " + rclone.ExitCode + ").";
                 return false;
             }
-            if (Consultar("vfs/stats") != null) { Util.Log("unidad " + Letra + " montada"); return true; }
+            if (Consultar("vfs/stats") != null && Directory.Exists(Letra + Path.DirectorySeparatorChar)) { Util.Log("unidad " + Letra + " montada"); return true; }
             Thread.Sleep(250);
         }
         Desmontar();
@@ -63,13 +63,15 @@ class Unidad {
         try { return rclone != null && !rclone.HasExited; } catch { return false; }
     }
 
-    // core/quit deja que rclone desmonte limpio; si no sale a tiempo, se mata
+    // core/quit deja que rclone desmonte limpio; si no sale a tiempo, se mata. Después se
+    // borran las copias temporales de la caché.
     public void Desmontar() {
         if (rclone == null) return;
         Consultar("core/quit");
         try {
             if (!rclone.WaitForExit(10000)) { rclone.Kill(); rclone.WaitForExit(5000); }
         } catch (Exception e) { Util.Log("desmontar: " + e.Message); }
+        Util.BorrarCarpeta(AppConfig.Cache);
         Util.Log("unidad desmontada");
     }
 

@@ -18,5 +18,6 @@ public class UnidadTests {
             Servidor.Salir(s.Pase);
         }
         Assert.False(u.Viva());
+        Assert.False(Directory.Exists(AppConfig.Cache));
     }
 }
