@@ -11,7 +11,7 @@ static class AppConfig {
     public static readonly string Yo = Assembly.GetExecutingAssembly().Location;
     // caché de archivos de rclone: se borra al empezar, al salir y al desinstalar
     public static readonly string Cache = Path.Combine(Dir, "cache");
-    public static int InactividadSeg = 300;
+    public const int InactividadSeg = 300;
     public static readonly bool Oculto = Array.Exists(Environment.GetCommandLineArgs(), delegate(string a) { return a.ToLowerInvariant() == "--oculto"; });
     public static string Servidor = Environment.GetEnvironmentVariable("TITANDRIVE_SERVIDOR") ?? "http://localhost:8080";
 }
