@@ -9,7 +9,7 @@ static class AppConfig {
     public static readonly string ExeInstalado = Path.Combine(Dir, "TitanDrive.exe");
     public static readonly string Rclone = Path.Combine(Dir, "rclone.exe");
     public static readonly string Yo = Assembly.GetExecutingAssembly().Location;
-    // caché de archivos de rclone: se borra al empezar, al salir y al desinstalar
+    // caché de archivos de rclone: se borra al empezar, al desmontar, al salir y al desinstalar
     public static readonly string Cache = Path.Combine(Dir, "cache");
     public const int InactividadSeg = 300;
     public static readonly bool Oculto = Array.Exists(Environment.GetCommandLineArgs(), delegate(string a) { return a.ToLowerInvariant() == "--oculto"; });
