@@ -144,11 +144,10 @@ def main():
     a = argparse.ArgumentParser(description="Stand-in for TitanDrive's storage server")
     a.add_argument("--puerto", type=int, default=8080)
     a.add_argument("--datos", default=os.path.join(AQUI, "datos"))
-    a.add_argument("--usuarios", default=os.path.join(AQUI, "usuarios.json"))
     a.add_argument("--vence", type=int, default=30 * 60, help="seconds a pass lasts")
     a.add_argument("--codigo", metavar="USUARIO", help="print the account's current TOTP code and exit")
     o = a.parse_args()
-    with open(o.usuarios) as f:
+    with open(os.path.join(AQUI, "usuarios.json")) as f:
         usuarios = json.load(f)
     if o.codigo:
         print(totp(usuarios[o.codigo]["totp"]))
