@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -50,10 +51,19 @@ class Unidad {
     }
 
     public int SubidasPendientes() {
+        // rechazados: los archivos cuyo último intento de subida falló (core/transferred los da
+        // del más antiguo al más nuevo; un reintento es otra entrada con el mismo nombre)
+        Dictionary<string, object> t = Consultar("core/transferred");
+        if (t != null) {
+            var fallo = new Dictionary<string, bool>();
+            foreach (Dictionary<string, object> x in (IEnumerable)t["transferred"]) fallo[(string)x["name"]] = (string)x["error"] != "";
+            int n = 0;
+            foreach (bool f in fallo.Values) if (f) n++;
+            rechazados = n;
+        }
         Dictionary<string, object> r = Consultar("vfs/stats");
         if (r == null || !r.ContainsKey("diskCache")) return -1;
         var cache = (Dictionary<string, object>)r["diskCache"];
-        rechazados = Convert.ToInt32(cache["erroredFiles"]);
         return Convert.ToInt32(cache["uploadsInProgress"]) + Convert.ToInt32(cache["uploadsQueued"]);
     }
 

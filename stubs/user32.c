@@ -8,7 +8,9 @@
 
 typedef struct { uint32_t cbSize; uint32_t dwTime; } LASTINPUTINFO;
 
-/* dwTime is the tick count (ms, as Mono's Environment.TickCount: CLOCK_MONOTONIC) of the last input. */
+/* dwTime is the tick count (ms) of the last input, on the clock that Mono's Environment.TickCount
+   reads: CLOCK_MONOTONIC_COARSE. The program subtracts it from that tick count as unsigned numbers;
+   CLOCK_MONOTONIC can stand a few ms ahead of it, and the difference would wrap to ~49 days. */
 int GetLastInputInfo(LASTINPUTINFO *lii)
 {
     static Display *pantalla;
@@ -18,7 +20,7 @@ int GetLastInputInfo(LASTINPUTINFO *lii)
     info = XScreenSaverAllocInfo();
     if (!info) return 0;
     if (!XScreenSaverQueryInfo(pantalla, DefaultRootWindow(pantalla), info)) { XFree(info); return 0; }
-    clock_gettime(CLOCK_MONOTONIC, &t);
+    clock_gettime(CLOCK_MONOTONIC_COARSE, &t);
     lii->dwTime = (uint32_t)((uint64_t)t.tv_sec * 1000 + t.tv_nsec / 1000000 - info->idle);
     XFree(info);
     return 1;

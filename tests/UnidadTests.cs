@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -19,5 +20,25 @@ public class UnidadTests {
         }
         Assert.False(u.Viva());
         Assert.False(Directory.Exists(AppConfig.Cache));
+    }
+
+    // la carpeta de ana en el servidor, llena: un tmpfs de 1 MB (las pruebas corren como root)
+    [Fact]
+    public void Un_archivo_que_el_servidor_no_acepta_cuenta_como_rechazado_y_sigue_en_la_cola() {
+        string carpeta = Path.Combine(Apoyo.Datos, "ana");
+        Directory.CreateDirectory(carpeta);
+        Process.Start("mount", "-t tmpfs -o size=1m tmpfs \"" + carpeta + "\"").WaitForExit();
+        var u = new Unidad();
+        Sesion s = null;
+        try {
+            s = Apoyo.Entrar("ana", "ana-2026");
+            Assert.True(u.Montar(s), u.Error);
+            File.WriteAllBytes(Path.Combine(u.Letra, "grande.bin"), new byte[2 << 20]);
+            Apoyo.Esperar(() => u.SubidasPendientes() == 1 && u.Rechazados() == 1, "el rechazo");
+        } finally {
+            u.Desmontar();
+            if (s != null) Servidor.Salir(s.Pase);
+            Process.Start("umount", "-l \"" + carpeta + "\"").WaitForExit();
+        }
     }
 }
