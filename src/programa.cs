@@ -39,7 +39,9 @@ static class Programa {
             using (var v = new VentanaInstalar()) { Application.Run(v); if (!v.Hecho) return 0; }
             // The mutex is released before the installed copy starts, so that copy can take it and
             // does not see itself as a second instance.
-            if (!Instalador.SoyLaCopiaInstalada) { mutex.ReleaseMutex(); try { Process.Start(AppConfig.ExeInstalado); } catch { } return 0; }
+            if (!Instalador.SoyLaCopiaInstalada) { mutex.ReleaseMutex(); try { Process.Start(AppConfig.ExeInstalado); }
+                catch (Exception e) { Util.Log("no se pudo abrir la copia instalada: " + e.Message); MessageBox.Show("TitanDrive se instaló, pero no se pudo abrir: " + e.Message, "TitanDrive", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
+                return 0; }
         }
         Application.Run(new VentanaEntrada());
         Util.BorrarCarpeta(AppConfig.Cache);
