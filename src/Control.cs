@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 // Coordina la sesion: cuenta atras, latido, y el cierre AUTOMATICO por tiempo o
 // por inactividad. Un archivo que llega al final se pierde, asi que hay margen.
-class Control_
+class ControlSesion
 {
     public readonly Sesion Session;
     public readonly Unidad Unit;
@@ -23,7 +23,7 @@ class Control_
     private Thread sondeo;
     private Thread latido;
 
-    public Control_(Sesion s, Unidad u, double minutos)
+    public ControlSesion(Sesion s, Unidad u, double minutos)
     {
         Session = s;
         Unit = u;
@@ -366,7 +366,7 @@ class VentanaEntrada : Form
             Hide();
             // ShowDialog blocks here for the whole session. Everything after it runs only once the
             // session window has closed.
-            using (VentanaSesion v = new VentanaSesion(new Control_(s, u, minutos))) v.ShowDialog();
+            using (VentanaSesion v = new VentanaSesion(new ControlSesion(s, u, minutos))) v.ShowDialog();
             tbUsuario.Text = "";
             Activar(true);
             Decir("Sesión cerrada. No queda nada guardado en este equipo.", WidgetFactory.Bien);
@@ -420,13 +420,13 @@ class VentanaEntrada : Form
 
 class VentanaSesion : Form
 {
-    private readonly Control_ c;
+    private readonly ControlSesion c;
     private Label lbTiempo, lbInactividad, lbAviso;
     private Button btAbrir, btCerrar;
     private System.Windows.Forms.Timer reloj;
     private bool cerrando;
 
-    public VentanaSesion(Control_ control)
+    public VentanaSesion(ControlSesion control)
     {
         c = control;
         WidgetFactory.Base(this, "TitanDrive - sesión abierta", 380, 300);

@@ -3,7 +3,7 @@ using System;
 // Una sesión abierta en el servidor.
 class Sesion {
     public string Usuario;
-    // Control_ y el hilo del latido lo leen mientras otro hilo lo pone a null
+    // ControlSesion y el hilo del latido lo leen mientras otro hilo lo pone a null
     public volatile string Pase;
     public DateTime VenceLocal;
     // dónde se llega al almacén por SFTP, según lo dice el servidor

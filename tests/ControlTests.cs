@@ -9,7 +9,7 @@ public class ControlTests {
         string pase = s.Pase;
         var u = new Unidad();
         Assert.True(u.Montar(s), u.Error);
-        var c = new Control_(s, u, 0);
+        var c = new ControlSesion(s, u, 0);
         // con el tiempo cumplido y una subida en cola, la sesión sigue abierta
         File.WriteAllText(Path.Combine(u.Letra, "control.txt"), "hola");
         Apoyo.Esperar(() => c.Pendientes > 0, "la subida en cola");
@@ -26,7 +26,7 @@ public class ControlTests {
     [Fact]
     public void Sin_la_unidad_viva_se_cierra_al_momento() {
         var s = new Sesion { Usuario = "ana", Pase = "sin-valor", VenceLocal = DateTime.Now.AddMinutes(30) };
-        var c = new Control_(s, new Unidad(), 10);
+        var c = new ControlSesion(s, new Unidad(), 10);
         Assert.Equal("La unidad se desconectó.", c.Revisar());
         c.Cerrar("prueba");
     }
