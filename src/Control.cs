@@ -211,7 +211,7 @@ class VentanaEntrada : Form
     private static readonly int[] Minutos = { 5, 10, 20, 30 };
 
     private TextBox tbUsuario, tbClave, tbCodigo;
-    private Button[] btDur = new Button[4];
+    private Button[] btDur = new Button[Minutos.Length];
     /// <summary>
     /// Index 1 selects 10 min by default.
     /// </summary>
@@ -385,7 +385,7 @@ class VentanaEntrada : Form
                 // by a successful sign-in.
                 if (fallos >= 3)
                 {
-                    Util.Log("cierre por " + 3 + " intentos fallidos");
+                    Util.Log("cierre por 3 intentos fallidos");
                     MessageBox.Show(this, "Demasiados intentos fallidos. TitanDrive se va a cerrar.\n\nEl servidor bloquea este equipo durante unos minutos.",
                         "TitanDrive", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     Close();
